@@ -35,7 +35,8 @@ for (string? line; (line = Console.ReadLine()) != null;)
     {
         case "tree":
             var names = words.Length > 4 ? words[4..] : new[] { "BranchLeaves", "TrunkBark" };
-            trees.Add(new WorldObjectLocator(new WorldLocatorId(int.Parse(words[1]), At(2)), At(2),
+            var at = At(2);
+            trees.Add(new WorldObjectLocator(new WorldLocatorId(int.Parse(words[1]), at), at,
                 names.Select(n => materials.TryGetValue(n, out var m) ? m : materials[n] = new Material(shader) { name = n }).ToArray()));
             break;
         case "load":
@@ -76,7 +77,7 @@ for (string? line; (line = Console.ReadLine()) != null;)
             foreach (var tree in trees.Trees)
             {
                 var shown = tree.CurrentLodTransform?.GetComponentsInChildren<Renderer>(true)
-                    .SelectMany(r => Enumerable.Range(0, r.sharedMaterials.Length).Select(i => r.sharedMaterials[i]!))
+                    .Select(r => r.sharedMaterials).SelectMany(ms => Enumerable.Range(0, ms.Length).Select(i => ms[i]!))
                     .Select(m => $"{m.name} {(Drawn(m) ? "drawn" : "hidden")}");
                 Console.WriteLine($"tree {tree.UniqueId} {tree.CurrentLodTransform?.gameObject.name}: {string.Join(", ", shown ?? Enumerable.Empty<string>())}");
             }

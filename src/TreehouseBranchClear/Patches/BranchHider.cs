@@ -427,21 +427,21 @@ namespace TreehouseBranchClear.Patches
                 LinkBuilds(guest);
             }
 
-            int hidden = 0;
+            int built = 0;
             // Only built trees are refreshed here. Their neighbours are cleared through
             // ClearNeighbours.
             foreach (var tree in Found)
             {
                 if (tree != null && IsBuilt(tree))
                 {
-                    hidden++;
+                    built++;
                     Refresh(tree);
                 }
             }
 
-            if (BelneTro.SotfCommon.ModLog.Changed(0, "built", hidden))
+            if (BelneTro.SotfCommon.ModLog.Changed(0, "built", built))
             {
-                BelneTro.SotfCommon.ModLog.Trace($"{hidden} tree(s) with a build within {Plugin.Radius.Value} m");
+                BelneTro.SotfCommon.ModLog.Trace($"{built} tree(s) with a build within {Plugin.Radius.Value} m");
             }
         }
 
@@ -558,12 +558,12 @@ namespace TreehouseBranchClear.Patches
                 // No trace for a piece with neither id nor tree, nor for an id link that is a
                 // guest's or already in the registry. What gets written: distance links, id links
                 // the host registry does not mark, and ids with no tree in range.
-                bool unregistered = best == null ? id == null : byTreeId && (guest || registered);
+                bool silent = best == null ? id == null : byTreeId && (guest || registered);
                 // The key combines the linked tree, how it was found and the registry state, so a
                 // piece is traced again only when one of those changes.
                 if (BelneTro.SotfCommon.ModLog.Changed(piece.Pointer.GetHashCode(), "tree link", System.HashCode.Combine(best != null ? best.Pointer : System.IntPtr.Zero, byTreeId, registered)))
                 {
-                    if (!unregistered)
+                    if (!silent)
                     {
                         BelneTro.SotfCommon.ModLog.Trace(best != null
                             ? $"Tree link: {kind} at {position} -> tree {best.DataName} {(byTreeId ? "by the game's tree id" : $"{bestDistance:F2} m from its axis")}{(guest ? ", linked as guest" : $" (game's registry says built: {registered})")}"

@@ -139,7 +139,6 @@ namespace TreehouseBranchClear.Patches
         /// </summary>
         private static string World()
         {
-            string key;
             if (BoltNetwork.isClient)
             {
                 string name = Sons.Gameplay.GameSetup.GameSetupManager.GetGameId();
@@ -147,7 +146,7 @@ namespace TreehouseBranchClear.Patches
                 // adoption below, so both produce the same key.
                 return string.IsNullOrEmpty(name) ? "0" : name.Replace(' ', '_');
             }
-            key = BelneTro.SotfCommon.GameSlot.Key;
+            string key = BelneTro.SotfCommon.GameSlot.Key;
             // Runs once per slot key per session, only for a numbered slot, and only when the key
             // has no choices yet, so existing choices are never overwritten.
             if (BelneTro.SotfCommon.GameSlot.Slot != 0 && Adopted.Add(key) && !Choices.HasAny(key))
